@@ -102,14 +102,15 @@ partial class Session
 
     static string Name(string variable) => variable.TrimStart('@');
 
-    object Eval(ScalarExpression e) => Scalar("select {0}", e);
+    object Eval(ScalarExpression e) => Scalar("select ", e, "");
 
-    bool Cond(BooleanExpression e) => Scalar("select case when {0} then 1 else 0 end", e) is 1;
+    // ScriptDom leaves the word exists out of an exists predicate's tokens
+    bool Cond(BooleanExpression e) => Scalar("select case when " + (e is ExistsPredicate ? "exists" : ""), e, " then 1 else 0 end") is 1;
 
-    object Scalar(string format, TSqlFragment e)
+    object Scalar(string before, TSqlFragment e, string after)
     {
         var (sql, db) = Sql(e);
-        sql = string.Format(format, sql);
+        sql = before + sql + after;
         using var other = db == null ? null : Server.Open(db, user, pass);
         var v = Command(sql, other).ExecuteScalar();
         return v is DBNull ? null : v;
@@ -118,7 +119,7 @@ partial class Session
     // the batch's variables go as parameters; strings untyped, so that PostgreSQL infers their type where they stand
     NpgsqlCommand Command(string sql, NpgsqlConnection other, params (string, object)[] values)
     {
-        var cmd = new NpgsqlCommand(sql, other ?? pg);
+        var cmd = new NpgsqlCommand(sql, other ?? pg); if (Environment.GetEnvironmentVariable("TRACE") != null) Console.Error.WriteLine("SQL> " + sql);
         foreach (var (name, value) in values.Length > 0 ? values : vars.Select(v => (v.Key, v.Value)))
             cmd.Parameters.Add(value is string or null ? new NpgsqlParameter(name, NpgsqlDbType.Unknown) { Value = value ?? DBNull.Value } : new NpgsqlParameter(name, value));
         return cmd;
