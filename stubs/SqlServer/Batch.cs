@@ -119,7 +119,7 @@ partial class Session
     // the batch's variables go as parameters; strings untyped, so that PostgreSQL infers their type where they stand
     NpgsqlCommand Command(string sql, NpgsqlConnection other, params (string, object)[] values)
     {
-        var cmd = new NpgsqlCommand(sql, other ?? pg); if (Environment.GetEnvironmentVariable("TRACE") != null) Console.Error.WriteLine("SQL> " + sql);
+        var cmd = new NpgsqlCommand(sql, other ?? pg);
         foreach (var (name, value) in values.Length > 0 ? values : vars.Select(v => (v.Key, v.Value)))
             cmd.Parameters.Add(value is string or null ? new NpgsqlParameter(name, NpgsqlDbType.Unknown) { Value = value ?? DBNull.Value } : new NpgsqlParameter(name, value));
         return cmd;
