@@ -207,7 +207,9 @@ partial class Session(TcpClient client)
             if (max == 0xFFFF)
             {
                 if (BitConverter.ToUInt64(m, p) == ulong.MaxValue) { p += 8; return null; }
-                for (p += 8; BitConverter.ToInt32(m, p) is int n && (p += 4) > 0 && n > 0; p += n) data.Write(m, p, n);
+                p += 8;
+                for (int n; (n = BitConverter.ToInt32(m, p)) > 0; p += 4 + n) data.Write(m, p + 4, n);
+                p += 4;
             }
             else
             {
