@@ -46,7 +46,7 @@ public class Server
             if (new NpgsqlCommand("select count(*) from pg_namespace where nspname = 'sys'", t).ExecuteScalar() is 0L) Run(t, r.ReadToEnd());
         using (var p = Open("postgres", "sa", Password))
             foreach (var db in new[] { "master", "msdb" })
-                if (new NpgsqlCommand("select count(*) from pg_database where datname = '" + db + "'", p).ExecuteScalar() is 0L) Run(p, "create database " + db);
+                if (new NpgsqlCommand("select count(*) from pg_database where datname = @db", p) { Parameters = { new("db", db) } }.ExecuteScalar() is 0L) Run(p, "create database " + db);
         using var m = Open("msdb", "sa", Password);
         Run(m, @"create table if not exists backupmediafamily (media_set_id serial primary key, physical_device_name text);
             create table if not exists backupset (backup_set_id serial primary key, database_name citext, user_name text, server_name text,
