@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Text;
@@ -119,7 +120,7 @@ namespace GuideInto
 		                            and is_identity = 1)
 	                            begin
 	                            --将自增栏位当前标识值置为0
-	                            DBCC CHECKIDENT ('" + tablename + @"', RESEED, 1)
+	                            DBCC CHECKIDENT ('" + tablename + @"', RESEED, 0)
 	                            end";
 
             using (SqlConnection conn = SqlConn())
@@ -247,9 +248,10 @@ namespace GuideInto
 
                 using (SqlCommand cmd = new SqlCommand())
                 {
-                    string sql = @"select * from sys.tables";
+                    string sql = @"select * from sys.tables where object_id=object_id(@tablename)";
 
                     cmd.CommandText = sql;
+                    cmd.Parameters.AddWithValue("@tablename", tablename ?? string.Empty);
 
                     cmd.CommandType = CommandType.Text;
 
@@ -878,7 +880,7 @@ namespace GuideInto
                     ";
 
 
-                sql = sql + " restore database " + databasename + " from disk='" + filepath + "' with replace";
+                sql = sql + " restore database " + databasename + " from disk=@filepath with replace";
 
                 using (SqlConnection conn = SqlConn())
                 {
@@ -889,6 +891,7 @@ namespace GuideInto
                         cmd.Connection = conn;
                         cmd.CommandText = sql;
                         cmd.CommandType = CommandType.Text;
+                        cmd.Parameters.AddWithValue("@filepath", filepath ?? string.Empty);
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -927,14 +930,19 @@ namespace GuideInto
                     deallocate cs_result
                     ";
 
+                //最后一个之前的还原不恢复数据库，其后的差异或日志备份才能接着还原
+                List<SqlParameter> parame = new List<SqlParameter>();
                 foreach (DataRow row in dt.Rows)
                 {
+                    string file = "@file" + parame.Count;
+                    string recovery = parame.Count < dt.Rows.Count - 1 ? "norecovery," : "";
+                    parame.Add(new SqlParameter(file, row["physical_device_name"].ToString()));
                     if (row["type"].ToString() == "L")
                     {
-                        sql += " restore log " + databasename + " from disk='" + row["physical_device_name"].ToString() + "' with NOUNLOAD,replace,file=" + row["position"].ToString();
+                        sql += " restore log " + databasename + " from disk=" + file + " with NOUNLOAD,replace," + recovery + "file=" + row["position"].ToString();
                         continue;
                     }
-                    sql += " restore database " + databasename + " from disk='" + row["physical_device_name"].ToString() + "' with NOUNLOAD,replace,file=" + row["position"].ToString();
+                    sql += " restore database " + databasename + " from disk=" + file + " with NOUNLOAD,replace," + recovery + "file=" + row["position"].ToString();
                 }
 
                 using (SqlConnection conn = SqlConn())
@@ -946,6 +954,7 @@ namespace GuideInto
                         cmd.Connection = conn;
                         cmd.CommandText = sql;
                         cmd.CommandType = CommandType.Text;
+                        cmd.Parameters.AddRange(parame.ToArray());
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -1069,7 +1078,7 @@ namespace GuideInto
         /// <returns></returns>
         private static string SqlConnBySqlServer()
         {
-            return "Data Source=" + SourceAddress + ";User ID=" + UserName + ";Password=" + PassWord + ";Initial Catalog=" + DataBaseName;
+            return new SqlConnectionStringBuilder { DataSource = SourceAddress ?? string.Empty, UserID = UserName ?? string.Empty, Password = PassWord ?? string.Empty, InitialCatalog = DataBaseName ?? string.Empty }.ConnectionString;
         }
 
         /// <summary>
@@ -1078,7 +1087,7 @@ namespace GuideInto
         /// <returns></returns>
         private static string SqlConnByLocal()
         {
-            return "Data Source=" + SourceAddress + ";Initial Catalog=" + DataBaseName + ";Integrated Security=true";
+            return new SqlConnectionStringBuilder { DataSource = SourceAddress ?? string.Empty, InitialCatalog = DataBaseName ?? string.Empty, IntegratedSecurity = true }.ConnectionString;
         }
 
         /// <summary>

@@ -122,7 +122,7 @@ namespace GuideInto
                             where object_id=object_id(@viewname)
                             )";
                 SqlParameter[] parame = new SqlParameter[] { 
-                    new SqlParameter("@viewname",SqlDbType.VarChar,50)
+                    new SqlParameter("@viewname",SqlDbType.NVarChar,776)
                 };
                 parame[0].Value = viewname;
                 using (SqlCommand cmd = DAL_Views.InitSqlCommand(conn, strSql, parame))
@@ -153,9 +153,9 @@ namespace GuideInto
                     foreach (DataRow dr in ds.Tables[0].Rows)
                     {
                         strSql = @"
-                            declare @error varchar(50)
+                            declare @error nvarchar(max)
                             begin try
-                            exec sp_refreshview @viewname set @error='视图'+@viewname+'验证成功！' end try begin catch set @error='视图'+@viewname+'验证失败
+                            exec sp_refreshview @viewname set @error=N'视图'+@viewname+N'验证成功！' end try begin catch set @error=N'视图'+@viewname+N'验证失败
 '+error_message() end catch select @error";
 
                         cmd.CommandText = strSql;
@@ -177,9 +177,9 @@ namespace GuideInto
         public static DataTable GetReFreshView(string viewname)
         {
             string strSql = @"
-                            declare @error varchar(50)
+                            declare @error nvarchar(max)
                             begin try
-                            exec sp_refreshview @viewname set @error='视图'+@viewname+'验证成功！' end try begin catch set @error='视图'+@viewname+'验证失败！
+                            exec sp_refreshview @viewname set @error=N'视图'+@viewname+N'验证成功！' end try begin catch set @error=N'视图'+@viewname+N'验证失败！
 '+error_message() end catch select @error as message";
             using (SqlConnection conn = SqlConn())
             {

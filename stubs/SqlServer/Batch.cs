@@ -13,12 +13,15 @@ namespace SqlServerStandIn;
 partial class Session
 {
     Dictionary<string, object> vars;
+    readonly Dictionary<string, int> sizes = new(StringComparer.OrdinalIgnoreCase);
+    static readonly HashSet<string> restoring = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, SelectStatement> cursors = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, Queue<object[]>> open = new(StringComparer.OrdinalIgnoreCase);
 
     void Batch(string sql, Dictionary<string, object> values)
     {
         vars = values;
+        sizes.Clear();
         Run(sql);
         Done(0, 0);
     }
@@ -36,9 +39,13 @@ partial class Session
         switch (statement)
         {
             case DeclareVariableStatement d:
-                foreach (var v in d.Declarations) vars[Name(v.VariableName.Value)] = v.Value == null ? null : Eval(v.Value);
+                foreach (var v in d.Declarations)
+                {
+                    if (v.DataType is ParameterizedDataTypeReference { Parameters: [IntegerLiteral n] }) sizes[Name(v.VariableName.Value)] = int.Parse(n.Value);
+                    Set(v.VariableName.Value, v.Value == null ? null : Eval(v.Value));
+                }
                 break;
-            case SetVariableStatement set: vars[Name(set.Variable.Name)] = Eval(set.Expression); break;
+            case SetVariableStatement set: Set(set.Variable.Name, Eval(set.Expression)); break;
             case IfStatement i:
                 if (Cond(i.Predicate)) Exec(i.ThenStatement);
                 else if (i.ElseStatement != null) Exec(i.ElseStatement);
@@ -70,7 +77,7 @@ partial class Session
                 if (q.Count > 0)
                 {
                     var row = q.Dequeue();
-                    for (int i = 0; i < f.IntoVariables.Count; i++) vars[Name(f.IntoVariables[i].Name)] = row[i];
+                    for (int i = 0; i < f.IntoVariables.Count; i++) Set(f.IntoVariables[i].Name, row[i]);
                 }
                 break;
             case CloseCursorStatement c: open.Remove(c.Cursor.Name.Value); break;
@@ -101,6 +108,10 @@ partial class Session
     }
 
     static string Name(string variable) => variable.TrimStart('@');
+
+    // a variable declared varchar(n) or nvarchar(n) keeps the first n characters of what is put in it
+    void Set(string variable, object value) =>
+        vars[Name(variable)] = value is string s && sizes.TryGetValue(Name(variable), out int n) && s.Length > n ? s[..n] : value;
 
     object Eval(ScalarExpression e) => Scalar("select ", e, "");
 
@@ -211,13 +222,21 @@ partial class Session
             ("name", name == null ? null : Convert.ToString(Eval(name))), ("start", start), ("finish", DateTime.Now), ("type", type)).ExecuteNonQuery();
     }
 
-    // the database is dropped and made anew from the dump
+    // the database is dropped and made anew from the dump; a log or differential backup goes only onto
+    // a database that the restore before it left restoring (norecovery)
     void Restore(RestoreStatement r)
     {
-        string db = Value(r.DatabaseName);
+        string db = Value(r.DatabaseName), file = Convert.ToString(Eval(r.Devices[0].PhysicalDevice));
+        using (var msdb = Server.Open("msdb", user, pass))
+            if ((r.Kind == RestoreStatementKind.TransactionLog || Command("select type from backupset join backupmediafamily using (media_set_id) where physical_device_name = @file order by backup_set_id desc limit 1",
+                msdb, ("file", file)).ExecuteScalar() is "I") && !restoring.Contains(db))
+                throw new Failure("The log or differential backup cannot be restored because no files are ready to rollforward.");
         Query($"drop database if exists {Ident(db)} with (force)", null, false);
         Query($"create database {Ident(db)} template template0", null, false);
-        Tool("pg_restore", "-d", db, Convert.ToString(Eval(r.Devices[0].PhysicalDevice)));
+        Tool("pg_restore", "-d", db, file);
+        lock (restoring)
+            if (r.Options.Any(x => x.OptionKind == RestoreOptionKind.NoRecovery)) restoring.Add(db);
+            else restoring.Remove(db);
     }
 
     void Tool(string program, params string[] args)

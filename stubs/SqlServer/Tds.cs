@@ -3,6 +3,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
+using System.Security.Cryptography;
 using System.Text;
 using Npgsql;
 
@@ -29,21 +30,35 @@ public class Server
         Thread.Sleep(Timeout.Infinite);
     }
 
+    static readonly Dictionary<string, uint> made = new();
+
     public static NpgsqlConnection Open(string db, string user, string pass)
     {
         var c = new NpgsqlConnection(new NpgsqlConnectionStringBuilder { Host = "127.0.0.1", Database = db, Username = user, Password = pass, Pooling = false, SearchPath = "dbo,sys" }.ToString());
         c.Open();
+        // a database dropped and made anew (a restore) has new types: Npgsql forgets those it cached for the old one
+        var oid = (uint)new NpgsqlCommand("select oid from pg_database where datname = current_database()", c).ExecuteScalar();
+        lock (made)
+        {
+            if (made.TryGetValue(c.ConnectionString, out var old) && old != oid) c.ReloadTypes();
+            made[c.ConnectionString] = oid;
+        }
         return c;
     }
 
     static void Run(NpgsqlConnection c, string sql) { using var cmd = new NpgsqlCommand(sql, c); cmd.ExecuteNonQuery(); }
 
-    // the catalog into template1, then master and msdb (with its backup history) where missing
+    // the catalog into template1 where it is missing or of another version of catalog.sql, then master and msdb
+    // (with its backup history) where missing
     static void Install()
     {
         using (var t = Open("template1", "sa", Password))
         using (var r = new StreamReader(typeof(Server).Assembly.GetManifestResourceStream("catalog.sql")))
-            if (new NpgsqlCommand("select count(*) from pg_namespace where nspname = 'sys'", t).ExecuteScalar() is 0L) Run(t, r.ReadToEnd());
+        {
+            string catalog = r.ReadToEnd(), version = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(catalog)));
+            if (new NpgsqlCommand("select obj_description(oid, 'pg_namespace') from pg_namespace where nspname = 'sys'", t).ExecuteScalar() as string != version)
+                Run(t, $"drop schema if exists sys cascade; {catalog}; comment on schema sys is '{version}'");
+        }
         using (var p = Open("postgres", "sa", Password))
             foreach (var db in new[] { "master", "msdb" })
                 if (new NpgsqlCommand("select count(*) from pg_database where datname = @db", p) { Parameters = { new("db", db) } }.ExecuteScalar() is 0L) Run(p, "create database " + db);

@@ -1,6 +1,6 @@
 -- SQL Server stand-in: SQL Server's catalog as views, functions and procedures in schema sys, over
 -- PostgreSQL's own catalog. Installed into template1, so every database made after has it.
-create schema dbo;
+create schema if not exists dbo;
 create schema sys;
 create extension citext schema sys;
 set search_path = dbo, sys;
@@ -103,12 +103,13 @@ language sql stable as $$
 create procedure sys.sp_refreshview(n text) language plpgsql as $$
 begin
   if not exists (select from sys.views where name = n::citext) then raise exception '''%'' is not a view.', n; end if;
-  execute format('select from dbo.%I limit 0', lower(n));
+  execute format('select * from dbo.%I', lower(n));
 end $$;
 create procedure sys.dbcc_checkident(n text, v bigint) language plpgsql as $$
 declare s text;
 begin
   select pg_get_serial_sequence('dbo.' || o.name, c.name) into s from sys.objects o join sys.columns c
     on c.object_id = o.object_id and c.is_identity = 1 where o.object_id = sys.object_id(n);
+  if v < 1 then execute format('alter sequence %s minvalue %s', s, v); end if;
   perform setval(s, v, pg_sequence_last_value(s) is not null);
 end $$;

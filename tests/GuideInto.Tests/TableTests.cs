@@ -24,7 +24,12 @@ public class TableTests
         try { Assert.False(DAL.IsConnection()); }
         finally { DAL.PassWord = right; }
         DAL.IsWindowsSecurity = true;
-        try { Assert.EndsWith("Initial Catalog=" + StandIn.Db + ";Integrated Security=true", DAL.GetSqlConnectionStr()); }
+        try
+        {
+            var local = new SqlConnectionStringBuilder(DAL.GetSqlConnectionStr());
+            Assert.True(local.IntegratedSecurity);
+            Assert.Equal(StandIn.Db, local.InitialCatalog);
+        }
         finally { DAL.IsWindowsSecurity = false; }
     }
 
@@ -55,7 +60,7 @@ public class TableTests
         Assert.Equal(0, Count("audit"));
         Assert.Equal("0", DAL.GetAllTriggers("product").Rows[0]["is_disabled"].ToString());
         StandIn.Exec("insert into product (name) values ('saw')");
-        Assert.Equal(2, StandIn.Scalar("select id from product")); // reseeded to 1: the next identity is 2
+        Assert.Equal(1, StandIn.Scalar("select id from product")); // reseeded to 0: the next identity is 1
     }
 
     [Fact]
@@ -73,7 +78,7 @@ public class TableTests
         Assert.Equal(4, DAL.GetQtyUserTables());
         Assert.True(DAL.ExistsTable("Product"));
         Assert.False(DAL.ExistsTable("missing"));
-        Assert.Equal(4, DAL.GetTableDetail("product").Rows.Count);
+        Assert.Equal(new[] { "product" }, Column(DAL.GetTableDetail("product"), "name"));
     }
 
     [Fact]

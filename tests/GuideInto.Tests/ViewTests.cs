@@ -8,6 +8,8 @@ namespace GuideInto.Tests;
 [Collection("stand-in")]
 public class ViewTests
 {
+    public ViewTests() => StandIn.Reset();
+
     [Fact]
     public void ViewsAndCount()
     {
@@ -39,6 +41,15 @@ public class ViewTests
         Assert.Equal(new[] { "视图v_category验证成功！", "视图v_product验证成功！" }, Column(DAL_Views.GetReFreshView(), "message").OrderBy(n => n));
         Assert.Equal("视图v_product验证成功！", DAL_Views.GetReFreshView("v_product").Rows[0]["message"]);
         Assert.Equal("视图product验证失败！\n'product' is not a view.", DAL_Views.GetReFreshView("product").Rows[0]["message"]);
+        // a view that fails when run: the whole reason comes back
+        StandIn.Exec("create view v_bad as select cast(name as int) as n from category");
+        try
+        {
+            string reason = "invalid input syntax for type integer: \"tools\"";
+            Assert.Contains("视图v_bad验证失败\n" + reason, Column(DAL_Views.GetReFreshView(), "message"));
+            Assert.Equal("视图v_bad验证失败！\n" + reason, DAL_Views.GetReFreshView("v_bad").Rows[0]["message"]);
+        }
+        finally { StandIn.Exec("drop view v_bad"); }
     }
 
     [Fact]
