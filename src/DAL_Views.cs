@@ -95,7 +95,7 @@ namespace GuideInto
                                 )  A inner join sys.objects B on A.referencedname=B.Name order by A.name asc";
                 using (SqlCommand cmd = InitSqlCommand(conn, strSql))
                 {
-                    return DAL_Views.Query(cmd).Tables[0];
+                    return Query(cmd).Tables[0];
                 }
             }
         }
@@ -125,9 +125,9 @@ namespace GuideInto
                     new SqlParameter("@viewname",SqlDbType.NVarChar,776)
                 };
                 parame[0].Value = viewname;
-                using (SqlCommand cmd = DAL_Views.InitSqlCommand(conn, strSql, parame))
+                using (SqlCommand cmd = InitSqlCommand(conn, strSql, parame))
                 {
-                    return DAL_Views.Query(cmd).Tables[0];
+                    return Query(cmd).Tables[0];
                 }
             }
         }
@@ -233,9 +233,9 @@ namespace GuideInto
                     new SqlParameter("@viewname",SqlDbType.NVarChar,128)
                 };
                 parame[0].Value = viewname;
-                using (SqlCommand cmd = DAL_Views.InitSqlCommand(conn, strSql, parame))
+                using (SqlCommand cmd = InitSqlCommand(conn, strSql, parame))
                 {
-                    return DAL_Views.Query(cmd).Tables[0];
+                    return Query(cmd).Tables[0];
                 }
             }
         }
