@@ -41,9 +41,7 @@ namespace GuideInto
 
                 string sql = @"select name from sys.databases where database_id>4";
 
-                DataSet ds = Query(sql, conn);
-
-                return ds.Tables[0];
+                return Query(sql, conn).Tables[0];
             }
 
         }
@@ -168,9 +166,7 @@ namespace GuideInto
                     cmd.Connection = conn;
                     cmd.CommandType = CommandType.Text;
 
-                    DataSet ds = Query(cmd);
-
-                    return ds.Tables[0];
+                    return Query(cmd).Tables[0];
                 }
             }
         }
@@ -195,9 +191,7 @@ namespace GuideInto
 
                     cmd.Connection = conn;
 
-                    int res = Convert.ToInt32(cmd.ExecuteScalar());
-
-                    return res;
+                    return Convert.ToInt32(cmd.ExecuteScalar());
                 }
             }
         }
@@ -290,8 +284,7 @@ namespace GuideInto
 
                     cmd.CommandType = CommandType.Text;
 
-                    DataSet ds = Query(cmd);
-                    return ds.Tables[0];
+                    return Query(cmd).Tables[0];
                 }
             }
         }
@@ -349,8 +342,7 @@ namespace GuideInto
                     cmd.Parameters.AddWithValue("@structurename", structurename ?? string.Empty);
                     cmd.Connection = conn;
                     cmd.CommandType = CommandType.Text;
-                    DataSet ds = Query(cmd);
-                    return ds.Tables[0];
+                    return Query(cmd).Tables[0];
                 }
             }
         }

@@ -22,8 +22,7 @@ namespace GuideInto
         /// </summary>
         private static SqlConnection SqlConn()
         {
-            SqlConnection conn = new SqlConnection(DAL.GetSqlConnectionStr());
-            return conn;
+            return new SqlConnection(DAL.GetSqlConnectionStr());
         }
         #endregion
 
@@ -44,8 +43,7 @@ namespace GuideInto
                 conn.Open();
                 using (SqlCommand cmd = InitSqlCommand(conn, strSql.ToString()))
                 {
-                    DataSet ds = Query(cmd);
-                    return ds.Tables[0];
+                    return Query(cmd).Tables[0];
                 }
             }
 
@@ -69,8 +67,7 @@ namespace GuideInto
                 parame[0].Value = viewname;
                 using (SqlCommand cmd = InitSqlCommand(conn, strSql, parame))
                 {
-                    DataSet ds = Query(cmd);
-                    return ds.Tables[0];
+                    return Query(cmd).Tables[0];
                 }
             }
         }
@@ -190,8 +187,7 @@ namespace GuideInto
                 parame[0].Value = viewname;
                 using (SqlCommand cmd = InitSqlCommand(conn, strSql, parame))
                 {
-                    DataSet ds = Query(cmd);
-                    return ds.Tables[0];
+                    return Query(cmd).Tables[0];
                 }
             }
 
@@ -257,8 +253,7 @@ namespace GuideInto
                     cmd.CommandText = strSql;
                     cmd.CommandType = CommandType.Text;
                     cmd.Connection = conn;
-                    int count = Convert.ToInt32(cmd.ExecuteScalar());
-                    return count;
+                    return Convert.ToInt32(cmd.ExecuteScalar());
                 }
             }
         }
